@@ -1,0 +1,17 @@
+/*
+ * Registers the add-on with the toolbar library once, when the main menu first starts.
+ */
+using ToolbarControl_NS;
+using UnityEngine;
+
+namespace KSPAICorp
+{
+    [KSPAddon(KSPAddon.Startup.MainMenu, true)]
+    public class AICorpToolbarRegistration : MonoBehaviour
+    {
+        void Start()
+        {
+            ToolbarControl.RegisterMod("KSPAICorporation", "KSP AI Corporation", false, true, false);
+        }
+    }
+}
