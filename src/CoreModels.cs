@@ -24,20 +24,6 @@ namespace KSPAICorp
 
     public enum HardwarePowerState { On, Off, PowerLoss, Overheated }
 
-    public enum DatacentreLifecycle { Active, Merged, Destroyed, Recovered }
-
-    /// <summary>Broad environment a datacentre is in.</summary>
-    public enum LocationCategory
-    {
-        Unknown,
-        Surface,
-        LowOrbit,
-        HighOrbit,
-        Atmosphere,
-        SubOrbital,
-        Escaping,
-    }
-
     public enum ModelStatus { Designed, Training, Waiting, Paused, Trained, Cancelled }
 
     public enum JobState { Running, Paused, Waiting, Completed, Cancelled }
@@ -62,16 +48,6 @@ namespace KSPAICorp
         /// an implementer gets all three in one call.
         /// </summary>
         void SetComputeState(ComputeVisualState state, string datacentreName, HardwareRecord record);
-    }
-
-    /// <summary>Anything that pays the company its funds per second.</summary>
-    public interface IRevenueSource
-    {
-        string Name { get; }
-        /// <summary>
-        /// Takes both the company state and the settings, so a source's rate can depend on either.
-        /// </summary>
-        double FundsPerSecond(CompanyState c, AICorpSettings s);
     }
 
     /// <summary>Information carried across one network edge.</summary>

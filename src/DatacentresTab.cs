@@ -757,12 +757,12 @@ namespace KSPAICorp
                 GUILayout.Label("→ " + other.name, UIKit.Label, GUILayout.Width(200f));
                 GUILayout.Label(other.bodyName + " • " + LocationText.Of(other.location), UIKit.Small, GUILayout.Width(160f));
                 GUILayout.Label(Fmt.Distance(l.distance), UIKit.Label, GUILayout.Width(90f));
-                string speed = l.status == LinkStatus.Linked
+                string speed = l.status == LinkStatus.InRange
                     ? " (" + Fmt.Num(sc.Settings.connectorBandwidthGBs * Math.Max(0.05, 1.0 - sc.Settings.connectorDistanceFalloff * Math.Min(1.0, l.distance / range)), "0.#") + " GB/s)"
                     : "";
-                // Linked is shown as good, OutOfRange as bad, and every other status as a warning.
+                // InRange is shown as good, OutOfRange as bad, and every other status as a warning.
                 GUILayout.Label(NetworkService.StatusText(l.status) + speed,
-                    l.status == LinkStatus.Linked ? UIKit.Good : (l.status == LinkStatus.OutOfRange ? UIKit.Bad : UIKit.Warn));
+                    l.status == LinkStatus.InRange ? UIKit.Good : (l.status == LinkStatus.OutOfRange ? UIKit.Bad : UIKit.Warn));
                 GUILayout.EndHorizontal();
             }
         }

@@ -101,7 +101,7 @@ namespace KSPAICorp
         public void SetComputeState(ComputeVisualState state, string datacentreName, HardwareRecord record)
         {
             // Per-computer faults (overheat / power loss) take precedence over the coarse state.
-            if (record != null && record.state != HardwareState.Healthy)
+            if (record != null && record.state != HardwarePowerState.On)
             {
                 computeStatus = HardwareService.StateText(record.state);
             }

@@ -507,7 +507,7 @@ namespace KSPAICorp
             if (dc == null) return "removed";
             if (!dc.hasConnector || !dc.connectorEnabled) return "no active Datacentre Connector";
             var links = NetworkService.LinksFor(dc).ToList();
-            if (links.Count > 0 && links.All(l => l.status != LinkStatus.Online))
+            if (links.Count > 0 && links.All(l => l.status != LinkStatus.InRange))
                 if (links.Any(l => l.status == LinkStatus.OutOfRange)) return "now out of network range of the other datacentres";
             // An unclustered or still-online datacentre gets the general text; otherwise its own
             // status text.

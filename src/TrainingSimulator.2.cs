@@ -502,7 +502,7 @@ namespace KSPAICorp
                 double dist = double.PositiveInfinity;
                 foreach (var cable in NetworkService.LinksFor(dc))
                 {
-                    if (cable.status != LinkStatus.Active) continue;
+                    if (cable.status != LinkStatus.InRange) continue;
                     var other = cable.a == dc ? cable.b : cable.a;
                     if (dcs.Contains(other))
                         dist = Math.Min(dist, cable.distance);
