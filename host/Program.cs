@@ -172,13 +172,10 @@ namespace Host
                 scenarioNode.AddValue("name", scenario.GetType().Name);
                 scenario.OnSave(scenarioNode);
             }
-            if (HighLogic.LoadedSceneIsFlight)
-            {
-                foreach (Vessel v in FlightGlobals.Vessels.Where(v => v.loaded)) UnloadVessel(v);
-                FlightGlobals.Vessels = new List<Vessel>();
-                FlightGlobals.ActiveVessel = null;
-                FlightGlobals.ready = false;
-            }
+            foreach (Vessel v in FlightGlobals.Vessels.Where(v => v.loaded)) UnloadVessel(v);
+            FlightGlobals.Vessels = new List<Vessel>();
+            FlightGlobals.ActiveVessel = null;
+            FlightGlobals.ready = false;
             if (HighLogic.LoadedSceneIsEditor && EditorLogic.fetch != null)
                 foreach (Part p in EditorLogic.fetch.ship.parts) UnityEngine.Object.Destroy(p.gameObject);
             foreach (MonoBehaviour mb in live.ToArray())
@@ -194,9 +191,11 @@ namespace Host
             EndScene();
             HighLogic.LoadedScene = scene;
             Time.timeSinceLevelLoad = 0;
+            // Flight, the space centre and the tracking station hold every vessel; only the flown one is loaded.
+            if (scene == GameScenes.FLIGHT || scene == GameScenes.SPACECENTER || scene == GameScenes.TRACKSTATION)
+                FlightGlobals.Vessels = HighLogic.CurrentGame.flightState.protoVessels.Select(pv => pv == flown ? LoadVessel(pv) : Unloaded(pv)).ToList();
             if (scene == GameScenes.FLIGHT)
             {
-                FlightGlobals.Vessels = HighLogic.CurrentGame.flightState.protoVessels.Select(pv => pv == flown ? LoadVessel(pv) : Unloaded(pv)).ToList();
                 FlightGlobals.ActiveVessel = flown.vesselRef;
                 FlightGlobals.ready = true;
             }
@@ -538,7 +537,7 @@ namespace Host
                 pv.protoPartSnapshots.Add(pps);
             }
             HighLogic.CurrentGame.flightState.protoVessels.Add(pv);
-            if (HighLogic.LoadedSceneIsFlight) FlightGlobals.Vessels.Add(Unloaded(pv));
+            if (HighLogic.LoadedScene != GameScenes.EDITOR) FlightGlobals.Vessels.Add(Unloaded(pv));
             Console.WriteLine("Launched " + pv.vesselName);
         }
 

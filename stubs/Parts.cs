@@ -197,8 +197,8 @@ public class PartResourceList : List<PartResource>
 
 public static class PartResourceLibrary
 {
-    public static readonly int ElectricityHashcode = Id("ElectricCharge");
     static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+    public static readonly int ElectricityHashcode = Id("ElectricCharge");
     public static int Id(string name)
     {
         lock (ids) { int id; if (!ids.TryGetValue(name, out id)) { id = 1000 + ids.Count; ids[name] = id; } return id; }

@@ -39,5 +39,24 @@ namespace KSPAICorp.Tests
             Run("toolbar", "type companyName " + name, "click Found");
             return this;
         }
+
+        /// <summary>Opens the window if it is closed.</summary>
+        public Session Open()
+        {
+            if (GUIRecorder.Lines.Count == 0) Run("toolbar");
+            return this;
+        }
+
+        public const string Rig = "AICorp_Controller,AICorp_Connector,AICorp_TowerBasic,AICorp_TowerBasic,batteryBankLarge,rtg,radPanelSm";
+
+        /// <summary>Launches a vessel, flies it once so its controller gets an id, and connects it under the vessel's name.</summary>
+        public Session Datacentre(string vessel, string parts = Rig, string where = "landed")
+        {
+            Run("launch " + vessel + " " + parts + " " + where, "scene flight " + vessel, "tick 3", "scene spacecenter");
+            Open().Run("click Possible Connections", "click Connect", "click Confirm & connect", "tick 2");
+            return this;
+        }
+
+        public DatacentreRecord Dc(string name) { return AICorpScenario.Instance.Company.datacentres.First(d => d.name == name); }
     }
 }
