@@ -349,9 +349,10 @@ namespace Host
             packed = false;
         }
 
+        /// <summary>Half a second of frames, about the time a player takes between two clicks, then the window as text.</summary>
         static void Show()
         {
-            Frame(1);
+            for (int i = 0; i < 25; i++) Frame(1);
             if (GUIRecorder.Lines.Count == 0) { Console.WriteLine("(no window open)"); return; }
             for (int i = 0; i < GUIRecorder.Lines.Count; i++) Console.WriteLine(i.ToString().PadLeft(3) + " " + GUIRecorder.Lines[i]
                 + (GUIRecorder.Names[i] != null ? "   {" + GUIRecorder.Names[i].Replace(KSPAICorp.UIKit.TextFieldPrefix, "") + "}" : ""));
@@ -377,9 +378,11 @@ namespace Host
 
         static void Input(int target, string text, float value)
         {
-            GUIRecorder.Target = target; GUIRecorder.TargetText = text; GUIRecorder.TargetValue = value;
-            Frame(1);
-            GUIRecorder.Target = -1;
+            if (target < 0 || target >= GUIRecorder.Lines.Count) throw new ArgumentException("no control " + target);
+            GUIRecorder.TargetKey = GUIRecorder.Key(target);
+            GUIRecorder.TargetOccurrence = Enumerable.Range(0, target).Count(i => GUIRecorder.Key(i) == GUIRecorder.TargetKey);
+            GUIRecorder.TargetText = text; GUIRecorder.TargetValue = value;
+            try { Frame(1); } finally { GUIRecorder.TargetKey = null; }
         }
 
         public static void Execute(string line)

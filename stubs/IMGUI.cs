@@ -15,16 +15,23 @@ namespace UnityEngine
         /// <summary>The control name set by SetNextControlName for each line, or null.</summary>
         public static readonly List<string> Names = new List<string>();
 
-        /// <summary>The control number the queued input aims at, or -1.</summary>
-        public static int Target = -1;
+        /// <summary>The control the queued input aims at, by its key (control name, or kind and text) and
+        /// which occurrence of that key in the frame; null when no input is queued. Keys keep aiming at
+        /// the same control when lines above it come or go between frames.</summary>
+        public static string TargetKey;
+        public static int TargetOccurrence;
+        static int occurrences;
         public static string TargetText;
         public static float TargetValue;
         public static string Focused = "";
         static string nextName;
 
-        public static void BeginFrame() { Lines.Clear(); Kinds.Clear(); Texts.Clear(); Enabled.Clear(); Names.Clear(); nextName = null; }
+        public static void BeginFrame() { occurrences = 0; Lines.Clear(); Kinds.Clear(); Texts.Clear(); Enabled.Clear(); Names.Clear(); nextName = null; }
 
         public static void SetNextName(string n) { nextName = n; }
+
+        /// <summary>The key of control number n in this frame.</summary>
+        public static string Key(int n) { return Names[n] ?? Kinds[n] + " " + Texts[n]; }
 
         /// <summary>Records a control; true when the queued input aims at it and it is enabled.</summary>
         public static bool Record(string kind, string text)
@@ -37,8 +44,8 @@ namespace UnityEngine
             Enabled.Add(on);
             Names.Add(nextName);
             nextName = null;
-            if (n != Target || !on) return false;
-            Target = -1;
+            if (TargetKey == null || Key(n) != TargetKey || occurrences++ != TargetOccurrence || !on) return false;
+            TargetKey = null;
             Focused = kind == "[field]" ? Names[n] ?? "" : "";
             return true;
         }

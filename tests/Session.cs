@@ -19,7 +19,7 @@ namespace KSPAICorp.Tests
         public string Run(params string[] commands)
         {
             string before = Output;
-            foreach (string c in commands) Capture(() => Program.Execute(c));
+            foreach (string c in commands) { Output += "> " + c + "\n"; Capture(() => Program.Execute(c)); }
             return Output.Substring(before.Length);
         }
 
