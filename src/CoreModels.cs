@@ -1,7 +1,8 @@
 /*
  * Shared vocabulary for the add-on. It defines enums for hardware status and power state,
- * datacentre lifecycle and location, model and job state, and link status. Two interfaces let
- * towers and rack servers be treated alike and let any revenue source report funds per second.
+ * model and job state, and link status (datacentre lifecycle, location and the revenue source
+ * interface live in DataModels.cs and Company.cs). One interface lets towers and rack servers be
+ * treated alike.
  * LinkInfo carries a network edge's bandwidth, latency and worst distance.
  */
 using UnityEngine;
