@@ -56,10 +56,9 @@ namespace Host
 
         static string FindRoot()
         {
-            for (var d = new DirectoryInfo(Directory.GetCurrentDirectory()); d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "GameData", "KSPAICorporation"))) return d.FullName;
-            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "GameData", "KSPAICorporation"))) return d.FullName;
+            foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+                for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
+                    if (Directory.Exists(Path.Combine(d.FullName, "GameData", "KSPAICorporation"))) return d.FullName;
             throw new DirectoryNotFoundException("GameData/KSPAICorporation not found");
         }
 
@@ -164,7 +163,8 @@ namespace Host
             return false;
         }
 
-        static void EndScene()
+        /// <summary>Writes the running scenario into the node the next scene or save reads.</summary>
+        static void SaveScenario()
         {
             if (scenario)
             {
@@ -172,6 +172,11 @@ namespace Host
                 scenarioNode.AddValue("name", scenario.GetType().Name);
                 scenario.OnSave(scenarioNode);
             }
+        }
+
+        static void EndScene()
+        {
+            SaveScenario();
             foreach (Vessel v in FlightGlobals.Vessels.Where(v => v.loaded)) UnloadVessel(v);
             FlightGlobals.Vessels = new List<Vessel>();
             FlightGlobals.ActiveVessel = null;
@@ -571,12 +576,7 @@ namespace Host
 
         static void Save(string file)
         {
-            if (scenario)
-            {
-                scenarioNode = new ConfigNode("SCENARIO");
-                scenarioNode.AddValue("name", scenario.GetType().Name);
-                scenario.OnSave(scenarioNode);
-            }
+            SaveScenario();
             if (HighLogic.LoadedSceneIsFlight)
                 foreach (Vessel v in FlightGlobals.Vessels.Where(v => v.loaded))
                     foreach (ProtoPartSnapshot pps in v.protoVessel.protoPartSnapshots) if (pps.partRef != null) Snapshot(pps.partRef, pps);
