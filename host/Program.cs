@@ -47,7 +47,6 @@ namespace Host
             foreach (MonoBehaviour mb in live.ToArray()) UnityEngine.Object.Destroy(mb);
             live.Clear();
             createdOnce.Clear();
-            PartCategorizer.filters.Clear();
             LoadGameData(FindRoot());
             NewGame(mode);
             SwitchScene(GameScenes.MAINMENU, null);
@@ -93,6 +92,7 @@ namespace Host
             p.partInfo = ap;
             p.mass = float.Parse(n.GetValue("mass") ?? "0.05", Inv);
             if (n.HasValue("maxTemp")) p.maxTemp = double.Parse(n.GetValue("maxTemp"), Inv);
+            if (n.HasValue("emissiveConstant")) p.emissiveConstant = double.Parse(n.GetValue("emissiveConstant"), Inv);
             foreach (ConfigNode m in n.GetNodes("MODULE"))
             {
                 Type t = Assemblies.SelectMany(a => a.GetTypes()).FirstOrDefault(x => x.Name == m.GetValue("name") && typeof(PartModule).IsAssignableFrom(x));
@@ -187,6 +187,7 @@ namespace Host
                 if (!mb.keepAcrossScenes) { UnityEngine.Object.Destroy(mb); live.Remove(mb); }
             EditorPartList.Instance = null;
             EditorLogic.fetch = null;
+            PartCategorizer.filters.Clear();
             scenario = null;
         }
 

@@ -122,7 +122,14 @@ namespace KSPAICorp
         {
             editName = null;
             dissolveStep = 0;
+            foreach (string id in NumberIds) UIKit.ResetNumberField(id);
         }
+
+        /// <summary>
+        /// Every NumberField id used in Draw, so adding a number field means adding its id here
+        /// or its box will not be reset when the tab is selected or the settings are reset.
+        /// </summary>
+        private static readonly string[] NumberIds = { "range", "powerScale", "heatScale", "radKW", "passive", "tts", "mfu", "memOv", "memRes", "penalty", "connBw", "dataCost", "licRate" };
 
         /// <summary>One tunable multiplier: a labelled number box, copying its value back.</summary>
         private static void Num(string label, string id, ref double value, double min, double max)
@@ -228,12 +235,9 @@ namespace KSPAICorp
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Reset settings to defaults", UIKit.SmallButton, GUILayout.Width(200)))
             {
-                // Swaps in a fresh settings object. The id list must match every NumberField id
-                // used above, so adding a number field means adding its id here or its box will
-                // not be reset.
+                // Swaps in a fresh settings object and resets every number box.
                 sc.Settings = AICorpSettings.Defaults();
-                string[] ids = { "range", "powerScale", "heatScale", "radKW", "passive", "tts", "mfu", "memOv", "memRes", "penalty", "connBw", "dataCost", "licRate" };
-                foreach (string id in ids) UIKit.ResetNumberField(id);
+                foreach (string id in NumberIds) UIKit.ResetNumberField(id);
                 NetworkService.MarkDirty();
             }
             GUILayout.FlexibleSpace();

@@ -154,13 +154,16 @@ namespace KSPAICorp
             double sub = dt / steps;
             var tripped = new List<HardwareRecord>();
             double heatKW = 0.0;
+            // As in the loaded branch, parts make heat only while the datacentre is switched on
+            // and has power; otherwise they only cool.
+            bool heating = rec.switchedOn && rec.hasPower;
             for (int step = 0; step < steps; step++)
             {
-                heatKW = parts.Sum(p => HeatKW(p, s));
+                heatKW = heating ? parts.Sum(p => HeatKW(p, s)) : 0.0;
                 foreach (var h in parts)
                 {
                     PartThermal t = For(h);
-                    double ph = HeatKW(h, s);
+                    double ph = heating ? HeatKW(h, s) : 0.0;
                     // share of cooling this part's heat draws (its heat over everyone's)
                     double c = heatKW > 0 ? coolingKW * (ph / heatKW) : coolingKW / parts.Count;
                     // The radiator share is applied only once a part is more than 1 K above the

@@ -168,6 +168,9 @@ namespace KSPAICorp.Tests
             s.Run("click Reset settings to defaults");
             Assert.Equal(150000, sc.Settings.networkRangeKm);
             Assert.True(sc.Settings.backgroundThermal);
+            string file = Path.GetTempFileName();
+            s.Run("save " + file, "type range 7000", "load " + file, "toolbar", "click Company Settings", "tick 1");
+            Assert.Equal(150000, AICorpScenario.Instance.Settings.networkRangeKm);
         }
 
         [Fact]

@@ -109,12 +109,14 @@ namespace KSPAICorp.Tests
         }
 
         [Fact]
-        public void UnloadedHeatTripsWithoutCoolingAndNotWithRadiators()
+        public void UnloadedHeatTripsWithoutCoolingAndNotWithRadiatorsOrSwitchedOff()
         {
-            var s = new Session().Founded().Datacentre("Hot", "AICorp_Controller,AICorp_TowerBasic,rtg").Datacentre("Cool");
+            var s = new Session().Founded().Datacentre("Hot", "AICorp_Controller,AICorp_TowerBasic,rtg").Datacentre("Cool").Datacentre("Off", "AICorp_Controller,AICorp_TowerBasic,rtg");
+            DatacentreService.SetSwitchedOn(s.Dc("Off"), false);
             s.Run("click Company Settings", "type heatScale 20", "click Datacentres", "click Cooling ON", "tick 50000");
             Assert.All(s.Dc("Hot").hardware, h => Assert.Equal(HardwarePowerState.Overheated, h.state));
             Assert.All(s.Dc("Cool").hardware, h => Assert.Equal(HardwarePowerState.On, h.state));
+            Assert.All(s.Dc("Off").hardware, h => Assert.Equal(HardwarePowerState.On, h.state));
         }
 
         [Fact]
