@@ -29,6 +29,11 @@ namespace KSPAICorp
         /// WorldReady treat null as no company.
         /// </summary>
         public CompanyState Company;
+        /// <summary>
+        /// The saved COMPANY node while it failed to load, so OnSave writes it back unchanged
+        /// instead of erasing the player's company.
+        /// </summary>
+        ConfigNode unloadedCompany;
         public AICorpSettings Settings = new AICorpSettings();
 
         public double sandboxResearchPoints;
@@ -87,8 +92,11 @@ namespace KSPAICorp
                 if (settings != null) Settings.LoadFromSave(settings);
 
                 ConfigNode comp = node.GetNode("COMPANY");
-                // A save without a COMPANY node clears any company left in memory.
-                Company = comp != null ? CompanyState.Load(comp) : null;
+                // A save without a COMPANY node clears any company left in memory. A node that
+                // fails to load is kept, and the rest of the save still loads.
+                unloadedCompany = null;
+                try { Company = comp != null ? CompanyState.Load(comp) : null; }
+                catch (Exception ex) { unloadedCompany = comp; AICorpLog.Exception("Failed to load company data", ex); }
 
                 ConfigNode res = node.GetNode("SANDBOX_RESEARCH");
                 sandboxUnlockedTiers.Clear();
@@ -119,6 +127,7 @@ namespace KSPAICorp
                 // that never found one.
                 Settings.Save(node.AddNode("SETTINGS"));
                 if (Company != null) Company.Save(node.AddNode("COMPANY"));
+                else if (unloadedCompany != null) node.AddNode(unloadedCompany.CreateCopy());
 
                 ConfigNode res = node.AddNode("SANDBOX_RESEARCH");
                 CfgUtil.Set(res, "points", sandboxResearchPoints);
@@ -152,6 +161,7 @@ namespace KSPAICorp
         {
             AICorpLog.Info($"Company '{(Company != null ? Company.name : "?")}' dissolved by player");
             Company = null;
+            unloadedCompany = null;
             NetworkService.MarkDirty();
         }
 

@@ -120,7 +120,9 @@ namespace KSPAICorp
             if (instance == this) instance = null;
         }
 
-        void OnHideUI() { uiHidden = true; }
+        // As with closing, OnGUI returns early while the UI is hidden and would never reach its
+        // own ClearLock; once shown, it sets the lock again if a field still has the keyboard.
+        void OnHideUI() { uiHidden = true; ClearLock(); }
         void OnShowUI() { uiHidden = false; }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace KSPAICorp
             UIKit.Stat("Available VRAM (online)", Fmt.VramGB(onlineVram) + " / " + Fmt.VramGB(totalVram), 220f);
             UIKit.Stat("Online compute", Fmt.TFlops(onlineTflops), 220f);
             UIKit.Stat("Active AI models", activeModels.ToString(), 220f);
-            UIKit.Stat("Running training jobs", runningJobs + (queuedJobs > 0 ? "  (" + queuedJobs + " paused)" : ""), 220f);
+            UIKit.Stat("Running training jobs", runningJobs + (queuedJobs > 0 ? "  (" + queuedJobs + " waiting or paused)" : ""), 220f);
             UIKit.Stat("Trained models", co.models.Count(m => m.status == ModelStatus.Trained).ToString(), 220f);
             // Power draw adds up only online datacentres, using their current draw.
             UIKit.Stat("Total power draw", Fmt.Num(online.Sum(d => d.currentDrawEC), "0.##") + " EC/s", 220f);

@@ -147,8 +147,9 @@ namespace KSPAICorp
         {
             if (job == null || job.IsFinished || job.state == JobState.Paused) return;
             // This first pass adds the progress made at the old throughput up to now, before the
-            // job is frozen.
+            // job is frozen. A job that this pass completes stays completed.
             Update(c, Sc.Settings);
+            if (job.IsFinished) return;
 
             job.state = JobState.Paused;
             // Clearing the contributing sets before the next pass means the hardware leaving is
@@ -177,8 +178,10 @@ namespace KSPAICorp
         public static void Cancel(CompanyState c, TrainingJobRecord job)
         {
             if (job == null || job.IsFinished) return;
-            // Adds the progress reached up to now, so the model keeps the real partial progress.
+            // Adds the progress reached up to now, so the model keeps the real partial progress. A
+            // job that this pass completes stays completed.
             Update(c, Sc.Settings);
+            if (job.IsFinished) return;
 
             double now = Planetarium.GetUniversalTime();
             job.state = JobState.Cancelled;

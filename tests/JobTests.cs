@@ -142,6 +142,17 @@ namespace KSPAICorp.Tests
             Assert.Contains("success: yes", s.Window);
             s.Run("click Delete model", "click Delete");
             Assert.Empty(AICorpScenario.Instance.Company.models);
+
+            // A job whose last tokens ran out since the last pass completes when it is cancelled
+            // before the next one.
+            s.Run("click + Design a new model", "type mName Late", "click 0.1B", "click Compute-optimal", "click Save design", "click Start training");
+            var c = AICorpScenario.Instance.Company;
+            var job = c.trainingJobs.Last();
+            Planetarium.UT += 1e5;
+            TrainingService.Cancel(c, job);
+            Assert.Equal(JobState.Completed, job.state);
+            Assert.Equal(ModelStatus.Trained, c.FindModel(job.modelId).status);
+            Assert.Equal(TrainingOutcome.Completed, c.history.Last().outcome);
         }
 
         [Fact]
