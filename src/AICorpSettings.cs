@@ -20,7 +20,7 @@ namespace KSPAICorp
         /// Load never reads this, so it is only set by the initializer, Defaults and LoadFromSave;
         /// LoadFromSave reads the saved value directly from the node.
         /// </summary>
-        public int version = 2;
+        public int version = CurrentVersion;
 
         // Network
         public double networkRangeKm = 150000;
@@ -86,7 +86,7 @@ namespace KSPAICorp
             if (node != null) s.Load(node);
             // Load does not read a version key, so defaults are always stamped as the current
             // version.
-            s.version = 2;
+            s.version = CurrentVersion;
             return s;
         }
 
@@ -94,7 +94,7 @@ namespace KSPAICorp
         {
             // With no game database, Defaults falls back to the field initializers alone.
             if (GameDatabase.Instance == null) return null;
-            ConfigNode[] nodes = GameDatabase.Instance.GetConfigNodes("AICORP_SETTINGS");
+            ConfigNode[] nodes = GameDatabase.Instance.GetConfigNodes(AICorpConstants.SettingsNodeName);
             // Only the first AICORP_SETTINGS node is used when several exist; none gives null and
             // no overrides.
             return nodes.Length > 0 ? nodes[0] : null;
@@ -114,7 +114,7 @@ namespace KSPAICorp
             if (savedVersion < 2) heatScale = heatBefore;
             // After the upgrade the next Save writes version 2, so the heatScale saved then is
             // honoured on later loads.
-            version = 2;
+            version = CurrentVersion;
         }
 
         public void Load(ConfigNode n)

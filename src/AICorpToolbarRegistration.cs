@@ -11,7 +11,7 @@ namespace KSPAICorp
     {
         void Start()
         {
-            ToolbarControl.RegisterMod("KSPAICorporation", "KSP AI Corporation", false, true, false);
+            ToolbarControl.RegisterMod(AICorpConstants.ModId, AICorpConstants.ModName, false, true, false);
         }
     }
 }

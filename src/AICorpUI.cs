@@ -100,11 +100,11 @@ namespace KSPAICorp
                 delegate { SetVisible(true); },
                 delegate { SetVisible(false); },
                 where,
-                "KSPAICorporation",
+                AICorpConstants.ModId,
                 "aicorpButton",
-                "KSPAICorporation/Icons/AICorp_toolbar_38",
-                "KSPAICorporation/Icons/AICorp_toolbar_24",
-                "KSP AI Corporation");
+                AICorpConstants.IconFolder + "AICorp_toolbar_38",
+                AICorpConstants.IconFolder + "AICorp_toolbar_24",
+                AICorpConstants.ModName);
             // Replays an OpenFor that came before Awake. It runs after the toolbar is created, so
             // SetVisible can also update the button.
             if (pendingFocusControllerId != null)
@@ -194,7 +194,7 @@ namespace KSPAICorp
             // position from frame to frame. The fixed width and height keep the window at 980 by
             // 660 whatever the tab content.
             windowRect = ClickThroughFix.ClickThruBlocker.GUILayoutWindow(
-                windowId, windowRect, DrawWindow, "KSP AI Corporation",
+                windowId, windowRect, DrawWindow, AICorpConstants.ModName,
                 GUILayout.Width(980), GUILayout.Height(660));
             GUI.skin = prevSkin;
             // While a text field of ours has the keyboard, no other part of KSP may act
@@ -378,11 +378,11 @@ namespace KSPAICorp
         {
             try
             {
-                var icon = GameDatabase.Instance.GetTexture("KSPAICorporation/Icons/AICorp_toolbar_38", false);
+                var icon = GameDatabase.Instance.GetTexture(AICorpConstants.IconFolder + "AICorp_toolbar_38", false);
                 // Without the icon texture, no category is added at all.
                 if (icon == null) return;
                 var iconWrapper = new RUI.Icons.Selectable.Icon("AICorpIcon", icon, icon, true);
-                var cat = KSP.UI.Screens.PartCategorizer.AddCustomFilter("AICorporation", "KSP AI Corporation",
+                var cat = KSP.UI.Screens.PartCategorizer.AddCustomFilter("AICorporation", AICorpConstants.ModName,
                     iconWrapper, new Color(0.25f, 0.6f, 1f));
                 // Two subcategories match parts by name prefix: all prefixed parts, and
                 // infrastructure, which is every prefixed part that is neither a tower nor a

@@ -406,14 +406,14 @@ namespace KSPAICorp
                 gpus = null;
                 return;
             }
-            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("AICORP_GPU"))
+            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes(AICorpConstants.GpuNodeName))
             {
                 GpuSpec g = GpuSpec.FromNode(node);
                 // GPUs with an empty id are skipped. A later node with the same id, in any casing,
                 // replaces the earlier one.
                 if (!string.IsNullOrEmpty(g.id)) gpus[g.id] = g;
             }
-            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("AICORP_HARDWARE"))
+            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes(AICorpConstants.HardwareNodeName))
             {
                 HardwareSpec h = HardwareSpec.FromNode(node);
                 if (!string.IsNullOrEmpty(h.id))
@@ -425,7 +425,7 @@ namespace KSPAICorp
                     hardware[h.id] = h;
                 }
             }
-            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("AICORP_TECH_TIER"))
+            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes(AICorpConstants.TechTierNodeName))
             {
                 TechTier t = TechTier.FromNode(node);
                 if (!string.IsNullOrEmpty(t.id)) tiers.Add(t);
@@ -435,7 +435,7 @@ namespace KSPAICorp
             tiers.Sort(delegate(TechTier a, TechTier b) { return a.order != b.order ? a.order.CompareTo(b.order) : a.scienceCost.CompareTo(b.scienceCost); });
             // Extensible training precisions and model architectures (mods add their own by
             // dropping configs in with different ids).
-            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("AICORP_PRECISION"))
+            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes(AICorpConstants.PrecisionNodeName))
             {
                 PrecisionSpec p = PrecisionSpec.FromNode(node);
                 // Unlike GPUs, the first precision with a given id wins and later duplicates are
@@ -443,7 +443,7 @@ namespace KSPAICorp
                 if (!string.IsNullOrEmpty(p.id) && !precisions.Any(delegate(PrecisionSpec x) { return x.id == p.id; }))
                     precisions.Add(p);
             }
-            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("AICORP_ARCHITECTURE"))
+            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes(AICorpConstants.ArchitectureNodeName))
             {
                 ArchitectureSpec a = ArchitectureSpec.FromNode(node);
                 if (!string.IsNullOrEmpty(a.id) && !architectures.Any(delegate(ArchitectureSpec x) { return x.id == a.id; }))

@@ -104,7 +104,7 @@ namespace KSPAICorp
                     // is matched by path prefix, and any Flags folder by substring unless the path
                     // also contains /Agencies/.
                     if (ti == null || string.IsNullOrEmpty(ti.name) || ti.isNormalMap) continue;
-                    if (ti.name.StartsWith("KSPAICorporation/Logos/")) ours.Add(ti.name);
+                    if (ti.name.StartsWith(AICorpConstants.LogoFolder)) ours.Add(ti.name);
                     else if (ti.name.Contains("/Flags/") && !ti.name.Contains("/Agencies/")) others.Add(ti.name);
                 }
                 // Each group is sorted on its own, so the add-on's own logos always come before

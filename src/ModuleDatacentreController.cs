@@ -414,7 +414,7 @@ namespace KSPAICorp
                 {
                     // A fixed ambient is assumed: 285 K on a surface and 220 K otherwise, on any
                     // body.
-                    double ambientK = vessel.LandedOrSplashed ? 285 : 220;
+                    double ambientK = vessel.LandedOrSplashed ? ThermalModel.SurfaceEnvK : ThermalModel.OrbitEnvK;
                     ThermalModel.Step(record, ThermalModel.RadiatorCapacityKW(vessel, s), ambientK, dt, s);
                     foreach (IAIComputeHardware c in computers)
                     {

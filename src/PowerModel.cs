@@ -206,7 +206,7 @@ namespace KSPAICorp
             var list = new List<ProtoPartResourceSnapshot>();
             foreach (ProtoPartSnapshot pps in pv.protoPartSnapshots)
                 foreach (ProtoPartResourceSnapshot r in pps.resources)
-                    if (r.resourceName == "ElectricCharge" && r.flowState)
+                    if (r.resourceName == AICorpConstants.ElectricCharge && r.flowState)
                     {
                         list.Add(r); amount += r.amount; max += r.maxAmount;
                     }
@@ -272,7 +272,7 @@ namespace KSPAICorp
 
                     if (pm is ModuleDeployableSolarPanel solarPanel)
                     {
-                        if (solarPanel.resourceName != "ElectricCharge") continue;
+                        if (solarPanel.resourceName != AICorpConstants.ElectricCharge) continue;
                         string deploy = values?.GetValue("deployState");
                         // A missing deployState counts as extended.
                         if (deploy != null && deploy != "EXTENDED") continue;
@@ -285,7 +285,7 @@ namespace KSPAICorp
                         bool active = gen.isAlwaysActive || (values != null && values.GetValue("generatorIsActive") == "True");
                         if (!active || gen.resHandler == null) continue;
                         foreach (ModuleResource outRes in gen.resHandler.outputResources)
-                            if (outRes.name == "ElectricCharge")
+                            if (outRes.name == AICorpConstants.ElectricCharge)
                                 solar += outRes.rate * Math.Max(0, gen.efficiency > 0 ? gen.efficiency : 1f);
                     }
                     else if (pm is BaseConverter conv)
@@ -293,7 +293,7 @@ namespace KSPAICorp
                         // An activated converter adds its full ElectricCharge output ratio.
                         if (values == null || values.GetValue("IsActivated") != "True" || conv.outputList == null) continue;
                         foreach (ResourceRatio rr in conv.outputList)
-                            if (rr.ResourceName == "ElectricCharge")
+                            if (rr.ResourceName == AICorpConstants.ElectricCharge)
                                 solar += rr.Ratio;
                     }
                 }

@@ -219,7 +219,7 @@ namespace KSPAICorp
                 }
                 foreach (PartResource r in part.Resources)
                 {
-                    if (r.resourceName != "ElectricCharge" || !r.flowState) continue;
+                    if (r.resourceName != AICorpConstants.ElectricCharge || !r.flowState) continue;
                     scan.ecAmount += r.amount;
                     scan.ecMax += r.maxAmount;
                 }
@@ -251,7 +251,7 @@ namespace KSPAICorp
                 }
                 foreach (ProtoPartResourceSnapshot r in pps.resources)
                 {
-                    if (r.resourceName != "ElectricCharge" || !r.flowState) continue;
+                    if (r.resourceName != AICorpConstants.ElectricCharge || !r.flowState) continue;
                     scan.ecAmount += r.amount;
                     scan.ecMax += r.maxAmount;
                 }
