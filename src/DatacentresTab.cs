@@ -139,10 +139,10 @@ namespace KSPAICorp
             var company = sc.Company;
             // GUILayout.Button returns true only on the click, so each click flips showClusters
             // once.
-            bool clustersOpen = GUILayout.Button(
+            bool toggleClicked = GUILayout.Button(
                 (showClusters ? "▼ " : "► ") + "Network and compute clusters",
                 UIKit.SmallButton, GUILayout.Width(240f));
-            if (clustersOpen)
+            if (toggleClicked)
             {
                 showClusters = !showClusters;
             }

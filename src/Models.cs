@@ -202,7 +202,7 @@ namespace KSPAICorp
             CfgUtil.Set(n, "fundsSpent", fundsSpent);
             CfgUtil.Set(n, "historyId", historyId);
             CfgUtil.Set(n, "tokensPerSecond", tokensPerSecond);
-            foreach (string id2 in datacentreIds) n.AddValue("datacentre", id2);
+            foreach (string dcId in datacentreIds) n.AddValue("datacentre", dcId);
             foreach (string p in contributing) n.AddValue("contributing", p);
             foreach (uint h in contributingHw) n.AddValue("contributingHw", h.ToString());
             // Each event becomes its own EVENT child node, so the text can hold any characters

@@ -237,7 +237,7 @@ namespace KSPAICorp
         public static double EstimateGenerationEC(VesselView vv, AICorpSettings s)
         {
             // Solar output, generators and converters all add into this one sum.
-            double solar = 0;
+            double generation = 0;
             CelestialBody body = vv.Body;
             double sunFactor = 1.0;
             double exposure;
@@ -276,7 +276,7 @@ namespace KSPAICorp
                         string deploy = values?.GetValue("deployState");
                         // A missing deployState counts as extended.
                         if (deploy != null && deploy != "EXTENDED") continue;
-                        solar += solarPanel.chargeRate * Math.Max(0, solarPanel.efficiencyMult) * sunFactor * exposure;
+                        generation += solarPanel.chargeRate * Math.Max(0, solarPanel.efficiencyMult) * sunFactor * exposure;
                     }
                     else if (pm is ModuleGenerator gen)
                     {
@@ -286,7 +286,7 @@ namespace KSPAICorp
                         if (!active || gen.resHandler == null) continue;
                         foreach (ModuleResource outRes in gen.resHandler.outputResources)
                             if (outRes.name == AICorpConstants.ElectricCharge)
-                                solar += outRes.rate * Math.Max(0, gen.efficiency > 0 ? gen.efficiency : 1f);
+                                generation += outRes.rate * Math.Max(0, gen.efficiency > 0 ? gen.efficiency : 1f);
                     }
                     else if (pm is BaseConverter conv)
                     {
@@ -294,11 +294,11 @@ namespace KSPAICorp
                         if (values == null || values.GetValue("IsActivated") != "True" || conv.outputList == null) continue;
                         foreach (ResourceRatio rr in conv.outputList)
                             if (rr.ResourceName == AICorpConstants.ElectricCharge)
-                                solar += rr.Ratio;
+                                generation += rr.Ratio;
                     }
                 }
             }
-            return solar;
+            return generation;
         }
     }
 }

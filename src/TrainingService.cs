@@ -110,7 +110,7 @@ namespace KSPAICorp
                 state = JobState.Running, startUT = now, lastUpdateUT = now,
                 tokensTotal = m.Tokens, fundsSpent = FinanceService.UsesFunds ? cost : 0
             };
-            var dc0 = c.FindDatacentre(targetId);
+            var targetDc = c.FindDatacentre(targetId);
             var history = new TrainingHistoryRecord
             {
                 id = Guid.NewGuid().ToString("N"), jobId = job.id, modelId = m.id, modelName = m.name,
@@ -120,7 +120,7 @@ namespace KSPAICorp
             // Finalise, ApplyPenalty and UpdateHistory reach the history record through this id.
             job.historyId = history.id;
             job.Log(now, "Training started on " + (mode == JobTargetMode.Cluster ? "the cluster of '" : "'") +
-                (dc0 != null ? dc0.name : "?") + "' — " + preview.hardwareSummary + "; " +
+                (targetDc != null ? targetDc.name : "?") + "' — " + preview.hardwareSummary + "; " +
                 preview.layout + ". Estimated time " + Fmt.Duration(preview.etaSeconds) + ".", false);
 
             c.trainingJobs.Add(job);

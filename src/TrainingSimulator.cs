@@ -65,12 +65,12 @@ namespace KSPAICorp
             Shape(m.Parameters * a.activeFraction, out hidden, out layers);
             // Context is floored at 128 tokens, and the product is in bytes until the division
             // below.
-            double gb = (17.0 * p.activationBytes * Math.Max(128, m.contextLength) * hidden * layers * a.activationFactor);
+            double bytes = 17.0 * p.activationBytes * Math.Max(128, m.contextLength) * hidden * layers * a.activationFactor;
             if (m.activationCheckpointing)
             {
-                gb *= 0.12; // keep ~sqrt-L checkpoints plus one recomputed block
+                bytes *= 0.12; // keep ~sqrt-L checkpoints plus one recomputed block
             }
-            return gb / 1e9;
+            return bytes / 1e9;
         }
 
         public static double FlopsPerToken(AIModelRecord m)
@@ -214,32 +214,32 @@ namespace KSPAICorp
             double needGB = plan.statesGB;
             var fullDcs = new List<DatacentreRecord>();
             double totalCap = 0;
-            foreach (var byHw in byDc)
+            foreach (var dcGroup in byDc)
             {
-                double cap = byHw.Sum(g => g.stateCapacityGB * g.gpus);
+                double cap = dcGroup.Sum(g => g.stateCapacityGB * g.gpus);
                 totalCap += cap;
-                if (needGB <= cap) fullDcs.Add(byHw.Key);
+                if (needGB <= cap) fullDcs.Add(dcGroup.Key);
             }
             plan.usableStateMemoryGB = totalCap;
 
             TrainingPlan best = null;
 
             // Option A: data parallel across the datacentres that can each hold the full model states.
-            List<GpuGroup> singleBest = fullDcs.Count > 0
+            List<GpuGroup> dataParallelGroups = fullDcs.Count > 0
                 ? groups.Where(g => fullDcs.Contains(g.dc)).ToList()
                 : null;
             // Option A uses every group in every such datacentre.
-            var evaluatedA = singleBest != null ? Evaluate(m, singleBest, false, linkOf, s, plan) : null;
+            var dataParallel = dataParallelGroups != null ? Evaluate(m, dataParallelGroups, false, linkOf, s, plan) : null;
 
             // Option B: pipeline across datacentres (model split by layers).
-            var evaluatedB = byDc.Count > 1 && needGB <= totalCap ? Evaluate(m, groups, true, linkOf, s, plan) : null;
+            var pipelined = byDc.Count > 1 && needGB <= totalCap ? Evaluate(m, groups, true, linkOf, s, plan) : null;
 
             // Ties go to option A; when B was also evaluated, A is run again because B's
             // evaluation overwrote plannedPerGpuGB on the shared groups.
-            if (evaluatedA != null && (evaluatedB == null || evaluatedA.tokensPerSecond >= evaluatedB.tokensPerSecond))
-                best = evaluatedB != null ? Evaluate(m, singleBest, false, linkOf, s, plan) : evaluatedA;
+            if (dataParallel != null && (pipelined == null || dataParallel.tokensPerSecond >= pipelined.tokensPerSecond))
+                best = pipelined != null ? Evaluate(m, dataParallelGroups, false, linkOf, s, plan) : dataParallel;
             else
-                best = evaluatedB;
+                best = pipelined;
 
             // This happens only when the states exceed total capacity, since otherwise either a
             // single datacentre fits or a pipeline across several is possible.
@@ -305,13 +305,13 @@ namespace KSPAICorp
             double stateNeed = r.statesGB;
             double totalCap = groups.Sum(g => g.stateCapacityGB * g.gpus);
             bool sharded = false;
-            double fracSum = 0, peakSum = 0;
+            double sustainedSum = 0, peakSum = 0;
             // In a pipeline each datacentre holds states in proportion to its share of capacity;
             // in data parallel each holds all of them.
-            foreach (var byHw in groups.GroupBy(g => g.dc))
+            foreach (var dcGroup in groups.GroupBy(g => g.dc))
             {
-                double dcCap = byHw.Sum(g => g.stateCapacityGB * g.gpus);
-                double minPer = byHw.Min(g => g.stateCapacityGB);
+                double dcCap = dcGroup.Sum(g => g.stateCapacityGB * g.gpus);
+                double minPer = dcGroup.Min(g => g.stateCapacityGB);
                 // Pipeline: each DC holds the fraction of layers its GPUs can carry.
                 double dcNeed = pipeline ? stateNeed * dcCap / totalCap : stateNeed;
                 // True only when every GPU in the datacentre can hold all the states alone, so
@@ -319,7 +319,7 @@ namespace KSPAICorp
                 // layout counts as sharded.
                 bool dcSharded = !pipeline && stateNeed <= minPer;
                 if (!dcSharded) sharded = true;
-                foreach (var g in byHw)
+                foreach (var g in dcGroup)
                 {
                     // Split by capacity: 100 GB over ten GPUs of 40 GB capacity (dcCap 400) gives
                     // 10 GB each.
@@ -328,11 +328,11 @@ namespace KSPAICorp
                     // Groups planned above 90% of VRAM contribute only 85% of their sustained
                     // throughput.
                     double highMem = g.plannedPerGpuGB / g.gpu.vramGB > 0.9 ? 0.85 : 1.0;
-                    fracSum += g.sustainedTFlops * highMem;
+                    sustainedSum += g.sustainedTFlops * highMem;
                     peakSum += g.peakTFlops;
                 }
             }
-            r.sustainedTFlops = fracSum;
+            r.sustainedTFlops = sustainedSum;
             r.peakTFlops = peakSum;
 
             if (dcs.Count == 1)
@@ -352,7 +352,7 @@ namespace KSPAICorp
             double batchTokens = r.batchTokens;
             // With 4.2e10 FLOPs/token, a 1.32M-token batch and 1000 TFLOPS sustained, this is
             // about 55 s.
-            double computeSec = FlopsPerToken(m) * batchTokens / Math.Max(1e-9, fracSum * 1e12);
+            double computeSec = FlopsPerToken(m) * batchTokens / Math.Max(1e-9, sustainedSum * 1e12);
 
             // Gradient synchronisation: ring reduce-scatter + all-gather ≈ 2 * grad bytes per GPU.
             double syncVolumeGB = 2.0 * m.Parameters * p.gradBytes * a.commFactor / 1e9;
@@ -425,7 +425,7 @@ namespace KSPAICorp
             r.pipelineEfficiency = pipeline ? (double)PipelineMicroBatches / (PipelineMicroBatches + nDc - 1) * 0.9 : 1.0;
             // Clamped to 5–100%.
             r.utilisation = Math.Max(0.05, Math.Min(1.0, r.commEfficiency * r.syncEfficiency * r.pipelineEfficiency));
-            r.effectiveTFlops = fracSum * r.commEfficiency * r.syncEfficiency * r.pipelineEfficiency * r.stability;
+            r.effectiveTFlops = sustainedSum * r.commEfficiency * r.syncEfficiency * r.pipelineEfficiency * r.stability;
             // Communication cost is already in stepSeconds, so commEfficiency is not applied again
             // here.
             r.tokensPerSecond = batchTokens / r.stepSeconds * r.syncEfficiency * r.pipelineEfficiency * r.stability * Math.Max(1e-4, s.trainingTimeScale);

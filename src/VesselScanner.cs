@@ -144,10 +144,10 @@ namespace KSPAICorp
             // Uses semi-major axis minus radius, or Altitude when there is no orbit. Example:
             // radius 600000 and semi-major axis 700000 give 100000 m, which against a 70000 m
             // threshold is HighOrbit.
-            double apoapsisPe = o != null ? (o.semiMajorAxis - body.Radius) : Altitude(ut);
+            double orbitAltitude = o != null ? (o.semiMajorAxis - body.Radius) : Altitude(ut);
             // Without science values, the body's radius is used as the threshold.
             double spaceThreshold = body.scienceValues != null ? body.scienceValues.spaceAltitudeThreshold : body.Radius;
-            return apoapsisPe >= spaceThreshold ? LocationCategory.HighOrbit : LocationCategory.LowOrbit;
+            return orbitAltitude >= spaceThreshold ? LocationCategory.HighOrbit : LocationCategory.LowOrbit;
         }
 
         public static IEnumerable<VesselView> All()
