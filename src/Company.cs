@@ -143,7 +143,7 @@ namespace KSPAICorp
         public static void Register(IRevenueSource src) { if (src != null && !sources.Contains(src)) sources.Add(src); }
         public static IList<IRevenueSource> Sources { get { return sources; } }
 
-        public static double DaySeconds { get { return GameSettings.KERBIN_TIME ? 6 * 3600.0 : 6.0 * 3600 * 4; } } // 6h Kerbal / 24h real
+        public static double DaySeconds { get { return GameSettings.KERBIN_TIME ? 6 * 3600.0 : 24 * 3600.0; } } // 6h Kerbal / 24h real
 
         public static bool UsesFunds
         {

@@ -122,7 +122,7 @@ namespace KSPAICorp
             rec.isLoaded = vessel.Loaded;
             // positionValid records whether a world position could be computed; worldPosition
             // takes whatever the out parameter holds either way.
-            Vector3d wp; rec.positionValid = vessel.TryGetWorldPosition(ut, out wp); rec.worldPosition = wp;
+            rec.positionValid = vessel.TryGetWorldPosition(ut, out rec.worldPosition);
             // Hardware is matched by part persistent id. A part not seen before adds the scan's
             // own record. A known part keeps its record, and so its power state, with its names
             // refreshed. A part missing from this scan is flagged absent instead of removed.
@@ -166,8 +166,7 @@ namespace KSPAICorp
             foreach (var d in dup)
                 if (d.module) { d.module.RegenerateId(); AICorpLog.Warn($"Duplicate controller id detected on {d.vessel.Name}; regenerated."); }
 
-            bool world = VesselView.WorldIsReady;
-            bool worldPopulated = world && sightings.Count >= 0;
+            bool worldReady = VesselView.WorldIsReady;
             var mergedVesselIds = new Dictionary<Guid, DatacentreRecord>();
             // Ordering by registration time makes the earliest live record on a vessel its owner.
             // With A registered at UT 100 and B at UT 200 on one vessel, A keeps its state and B
@@ -186,7 +185,7 @@ namespace KSPAICorp
                     // Destroyed is declared only when the world view is ready and at least one
                     // vessel exists. A record missing from an empty or unready world therefore
                     // keeps its state.
-                    if (worldPopulated && HasAnyVessels())
+                    if (worldReady && HasAnyVessels())
                     {
                         SetLifecycle(rec, DatacentreLifecycle.Destroyed, ut);
                         ScreenMessages.PostScreenMessage($"<color=orange>Datacentre '{rec.name}' has been destroyed. Its records are kept in the company archive.</color>", 6.0f, ScreenMessageStyle.UPPER_LEFT);

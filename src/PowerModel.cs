@@ -50,9 +50,8 @@ namespace KSPAICorp
         {
             // Unlike DatacentreDrawEC, this counts every present unit with a spec whether it is
             // switched on or not, and uses MaxPowerW instead of the power at its load.
-            double total = rec.hardware.Where(h => h.present && h.Spec != null).Sum(h => h.Spec.MaxPowerW) / 1000.0 * s.powerScale
-                         + s.controllerDrawEC + (rec.hasConnector && rec.connectorEnabled ? s.connectorDrawEC : 0.0);
-            return total;
+            return rec.hardware.Where(h => h.present && h.Spec != null).Sum(h => h.Spec.MaxPowerW) / 1000.0 * s.powerScale
+                   + s.controllerDrawEC + (rec.hasConnector && rec.connectorEnabled ? s.connectorDrawEC : 0.0);
         }
 
         // ---------- background simulation (unloaded space vessels) ----------
@@ -240,7 +239,6 @@ namespace KSPAICorp
             double generation = 0;
             CelestialBody body = vv.Body;
             double sunFactor = 1.0;
-            double exposure;
 
             // When the position or the home body cannot be found, sunFactor stays at 1.
             if (body != null && Planetarium.fetch != null && Planetarium.fetch.Sun != null && FlightGlobals.GetHomeBody() != null
@@ -256,7 +254,7 @@ namespace KSPAICorp
             }
             // exposure is a settings multiplier for surface or orbit, applied to solar panels
             // only.
-            exposure = vv.OnSurface ? s.backgroundSolarExposureSurface : s.backgroundSolarExposureOrbit;
+            double exposure = vv.OnSurface ? s.backgroundSolarExposureSurface : s.backgroundSolarExposureOrbit;
 
             // Each prefab module is paired with its saved state by class name. Because
             // FindSnapshot returns the first match, several modules of one class on a part all

@@ -300,9 +300,9 @@ namespace KSPAICorp
         }
 
         /// <summary>Find every controller sighting across loaded and unloaded vessels (space objects and flags excluded).</summary>
-        public static List<System.Collections.Generic.KeyValuePair<ControllerSighting, VesselScan>> FindAllControllers()
+        public static List<KeyValuePair<ControllerSighting, VesselScan>> FindAllControllers()
         {
-            var results = new List<System.Collections.Generic.KeyValuePair<ControllerSighting, VesselScan>>();
+            var results = new List<KeyValuePair<ControllerSighting, VesselScan>>();
             foreach (VesselView vv in VesselView.All())
             {
                 // Space objects and flags are never scanned.
@@ -310,7 +310,7 @@ namespace KSPAICorp
                 if (!VesselHasController(vv)) continue;
                 VesselScan scan = Scan(vv);
                 foreach (ControllerSighting s in scan.controllers)
-                    results.Add(new System.Collections.Generic.KeyValuePair<ControllerSighting, VesselScan>(s, scan));
+                    results.Add(new KeyValuePair<ControllerSighting, VesselScan>(s, scan));
             }
             return results;
         }
